@@ -114,15 +114,19 @@ namespace Microsoft.Web.WebView2.WinForms {
     public class WebView2 : Control {
         private static int made;
         private bool readsInput;
-        private readonly TextBox lines = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical };
-        public WebView2() { readsInput = made++ == 0; Controls.Add(lines); }
+        private readonly List<string> lines = new List<string>();
+        public WebView2() { readsInput = made++ == 0; }
         public CoreWebView2 CoreWebView2 { get; private set; }
         public Color DefaultBackgroundColor { get; set; }
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment) {
             if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(environment, Print);
             return Task.FromResult(0);
         }
-        private void Print(string line) { Console.WriteLine(line); lines.AppendText(line + Environment.NewLine); }
+        private void Print(string line) { Console.WriteLine(line); lines.Add(line); Invalidate(); }
+        protected override void OnPaint(PaintEventArgs e) {
+            TextRenderer.DrawText(e.Graphics, string.Join(Environment.NewLine, lines.Skip(Math.Max(0, lines.Count - 40))),
+                Font, ClientRectangle, ForeColor, TextFormatFlags.WordBreak);
+        }
         protected override void OnHandleCreated(EventArgs e) {
             base.OnHandleCreated(e);
             if (!readsInput) return;

@@ -1,4 +1,4 @@
-# Test helper, on Debian's python3-xlib: finds a shown window of the client by its title (_NET_WM_NAME),
+# Test helper, on Debian's python3-xlib: finds a shown window of the client by its title (_NET_WM_NAME), not covered,
 # closes it as a user would (WM_DELETE_WINDOW), or clicks in it (y < 0 counts from its bottom).
 # python3 x11.py shown|close|click TITLE [X Y]; exits 1 when no such window is shown.
 import sys
@@ -15,11 +15,27 @@ def windows(window):
         yield from windows(child)
 
 
+def viewable(window):
+    return window.get_attributes().map_state == X.IsViewable
+
+
+def covered(window):  # by a later (higher) sibling, at its centre
+    siblings = [w.id for w in window.query_tree().parent.query_tree().children]
+    g = window.get_geometry()
+    x, y = g.x + g.width // 2, g.y + g.height // 2
+    for sibling in siblings[siblings.index(window.id) + 1:]:
+        s = d.create_resource_object('window', sibling)
+        h = s.get_geometry()
+        if viewable(s) and h.x <= x < h.x + h.width and h.y <= y < h.y + h.height:
+            return True
+    return False
+
+
 def shown(name):
     for window in windows(d.screen().root):
         try:
             value = window.get_full_property(title, X.AnyPropertyType)
-            if value and value.value.decode() == name and window.get_attributes().map_state == X.IsViewable:
+            if value and value.value.decode() == name and viewable(window) and not covered(window):
                 return window
         except Exception:  # a window that went away meanwhile
             pass

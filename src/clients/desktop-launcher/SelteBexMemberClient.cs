@@ -75,7 +75,7 @@ internal class SelteBexMemberClient : Form {
         retry.Text = "다시 연결";
         retry.Visible = false;
         retry.Click += async (s, e) => { await Open(); };
-        Controls.Add(web); Controls.Add(status); Controls.Add(retry);
+        Controls.Add(status); Controls.Add(web); Controls.Add(retry);
         PortalBrand.Dark(this);
         Shown += async (s, e) => { await Open(); };
         FormClosing += OnClientClosing;

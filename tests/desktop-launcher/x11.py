@@ -20,13 +20,12 @@ def viewable(window):
 
 
 def covered(window):  # by a later (higher) sibling, at its centre
-    siblings = [w.id for w in window.query_tree().parent.query_tree().children]
+    siblings = window.query_tree().parent.query_tree().children
     g = window.get_geometry()
     x, y = g.x + g.width // 2, g.y + g.height // 2
-    for sibling in siblings[siblings.index(window.id) + 1:]:
-        s = d.create_resource_object('window', sibling)
-        h = s.get_geometry()
-        if viewable(s) and h.x <= x < h.x + h.width and h.y <= y < h.y + h.height:
+    for sibling in siblings[[s.id for s in siblings].index(window.id) + 1:]:
+        h = sibling.get_geometry()
+        if viewable(sibling) and h.x <= x < h.x + h.width and h.y <= y < h.y + h.height:
             return True
     return False
 

@@ -13,7 +13,7 @@ public class ClientTests {
         return client;
     }
 
-    [Fact] // J1
+    [Fact]
     public void PcBangStartLoadsTheLoginPage() {
         using (var client = new Client().Portal().Start()) {
             client.Next(Login);
@@ -21,7 +21,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J2
+    [Fact]
     public void WorkshopModeComesFromTheFlagOrTheExeName() {
         foreach (bool flag in new[] { true, false })
         using (var client = new Client().Portal()) {
@@ -36,7 +36,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J3
+    [Fact]
     public void ALoadFailureOffersToConnectAgain() {
         using (var client = new Client().Start()) {
             client.Next("failed https://seltebex.example/client?mode=gp");
@@ -48,7 +48,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J4
+    [Fact]
     public void EveryPageGetsTheLocaleScriptTheFlagsAndTheGpDesktopScript() {
         foreach (string size in new[] { "150", "201" })
         using (var client = new Client()) {
@@ -62,7 +62,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J5
+    [Fact]
     public void OnlyThePortalLoadsAndItsLoginPathsStopTheSessions() {
         using (var client = Member()) {
             client.Send("go https://example.com/");
@@ -83,7 +83,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J6
+    [Fact]
     public void ThePortalLanguageSetsTheClientsMessageBoxes() {
         using (var client = Member()) {
             client.Send("{\"type\":\"portal-language\",\"language\":\"en\"}");
@@ -93,7 +93,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J7
+    [Fact]
     public void TheGpEngineIsSavedAndFollowed() {
         using (var client = Member()) {
             string file = Path.Combine(client.Data, "SelteBex", "gp-engine.txt");
@@ -110,7 +110,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J8
+    [Fact]
     public void RemoteStartRunsTheWorkerWithTheSignIn() {
         using (var client = Member()) {
             client.Send(Remote("start"));
@@ -126,7 +126,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J9
+    [Fact]
     public void SessionCommandsReachTheWorkerAndItsEndReachesThePage() {
         using (var client = Member()) {
             client.Send(Remote("start"));
@@ -149,7 +149,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J10
+    [Fact]
     public void AWorkshopRunsOneWorkerPerNineDigitDevice() {
         using (var client = new Client().Portal().Start("--workshop")) {
             client.Next("loaded https://seltebex.example/client?mode=workshop");
@@ -165,7 +165,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J11
+    [Fact]
     public void AStreamClosedByTheUserBringsTheExitChoice() {
         using (var client = Member()) {
             client.Send(Remote("start"));
@@ -177,7 +177,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J12
+    [Fact]
     public void ClosingOnMemberAsksThePageWhoseApprovalClosesTheClient() {
         using (var client = Member()) {
             client.Send(Remote("start"));
@@ -193,7 +193,7 @@ public class ClientTests {
         }
     }
 
-    [Fact] // J13
+    [Fact]
     public void TheChatOverlayShowsWhileTheStreamPlays() {
         using (var client = Member()) {
             Assert.False(Client.X("shown", "PC 채팅"));

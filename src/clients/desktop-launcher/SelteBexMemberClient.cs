@@ -19,7 +19,7 @@ using Timer = System.Windows.Forms.Timer;
 internal class SelteBexMemberClient : Form {
     private const string Origin = "https://seltebex.example";
     private const string GpWebLiveScript = "(function(){var v=document.getElementById('video'),w=document.getElementById('viewer');return !!(v&&v.srcObject&&w&&!w.hidden&&w.getBoundingClientRect().width>0);})()";
-    [DllImport("user32.dll", EntryPoint="SetWindowPos")] static extern bool ExitFrontPos(IntPtr window, IntPtr after, int x, int y, int cx, int cy, uint flags);
+    [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int cx, int cy, uint flags);
     private readonly SemaphoreSlim nativeGate = new SemaphoreSlim(1, 1);
     private readonly WebView2 web = new WebView2();
     private readonly Label status = new Label();
@@ -345,13 +345,13 @@ internal class SelteBexMemberClient : Form {
         exitFront.Start();
     }
     private void KeepExitChoiceFront() {
-        try { if (!IsDisposed && IsHandleCreated) ExitFrontPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010); }
+        try { if (!IsDisposed && IsHandleCreated) SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010); }
         catch {}
     }
     private void ReleaseExitChoiceFront() {
         if (exitFront == null || !exitFront.Enabled) return;
         exitFront.Stop();
-        try { if (!IsDisposed && IsHandleCreated) ExitFrontPos(Handle, new IntPtr(-2), 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010); }
+        try { if (!IsDisposed && IsHandleCreated) SetWindowPos(Handle, new IntPtr(-2), 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010); }
         catch {}
     }
 

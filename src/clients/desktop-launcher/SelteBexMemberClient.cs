@@ -152,7 +152,6 @@ internal class SelteBexMemberClient : Form {
         if (!Uri.TryCreate(e.Source, UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != Origin || new [] {"/member", "/workshop"}.Contains(uri.AbsolutePath) == false) return;
         string key = null, active = null;
         try {
-            var z = this;
             var data = json.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson);
             string type = data.ContainsKey("type") ? data["type"] as string : null;
             if (!workshop && uri.AbsolutePath == "/member" && type == "client-close-approved") {
@@ -205,23 +204,23 @@ internal class SelteBexMemberClient : Form {
             };
             var workerKey = key; var workerId = deviceId;
             process.OutputDataReceived += (a, v) => {
-                if (v.Data == null || z.IsDisposed) return;
-                try { z.BeginInvoke(new Action(() => { try { z.Forward(workerKey, process, v.Data); } catch {} })); } catch {}
+                if (v.Data == null || IsDisposed) return;
+                try { BeginInvoke(new Action(() => { try { Forward(workerKey, process, v.Data); } catch {} })); } catch {}
             };
             process.ErrorDataReceived += (a, v) => {};
             process.Exited += (a, v) => {
-                try { z.BeginInvoke(new Action(() => {
+                try { BeginInvoke(new Action(() => {
                     Process current;
-                    if (z.workers.TryGetValue(workerKey, out current) && ReferenceEquals(current, process)) {
-                        z.workers.Remove(workerKey);
-                        z.ChatWorkerGone(workerKey);
-                        string last; z.lastStates.TryGetValue(workerKey, out last);
+                    if (workers.TryGetValue(workerKey, out current) && ReferenceEquals(current, process)) {
+                        workers.Remove(workerKey);
+                        ChatWorkerGone(workerKey);
+                        string last; lastStates.TryGetValue(workerKey, out last);
                         if (process.ExitCode != 0 && last != "error") {
                             last = "error";
-                            z.web.CoreWebView2.PostWebMessageAsJson(z.json.Serialize(new { type = z.workshop ? "workshop" : "gp", deviceId = workerId, state = "error", message = "연결 창은 닫혔지만 이용 종료를 확인하지 못했습니다. 내 이용 정보에서 상태를 확인해 주세요.", retryable = false, ended = true, reasonCode = "WORKER_EXIT_UNCONFIRMED" }));
+                            web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { type = workshop ? "workshop" : "gp", deviceId = workerId, state = "error", message = "연결 창은 닫혔지만 이용 종료를 확인하지 못했습니다. 내 이용 정보에서 상태를 확인해 주세요.", retryable = false, ended = true, reasonCode = "WORKER_EXIT_UNCONFIRMED" }));
                         }
-                        if (last != "closed" && last != "error") z.web.CoreWebView2.PostWebMessageAsJson(z.json.Serialize(new { type = z.workshop ? "workshop" : "gp", deviceId = workerId, state = "closed", message = "연결 프로그램이 종료되었습니다.", retryable = false }));
-                        z.lastStates[workerKey] = last == "deferred" || last == "error" ? last : "closed";
+                        if (last != "closed" && last != "error") web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { type = workshop ? "workshop" : "gp", deviceId = workerId, state = "closed", message = "연결 프로그램이 종료되었습니다.", retryable = false }));
+                        lastStates[workerKey] = last == "deferred" || last == "error" ? last : "closed";
                     }
                 })); } catch {}
             };

@@ -203,12 +203,12 @@ internal class SelteBexMemberClient : Form {
                 }, EnableRaisingEvents = true
             };
             var workerKey = key; var workerId = deviceId;
-            process.OutputDataReceived += (a, v) => {
-                if (v.Data == null || IsDisposed) return;
-                try { BeginInvoke(new Action(() => { try { Forward(workerKey, process, v.Data); } catch {} })); } catch {}
+            process.OutputDataReceived += (sender, output) => {
+                if (output.Data == null || IsDisposed) return;
+                try { BeginInvoke(new Action(() => { try { Forward(workerKey, process, output.Data); } catch {} })); } catch {}
             };
-            process.ErrorDataReceived += (a, v) => {};
-            process.Exited += (a, v) => {
+            process.ErrorDataReceived += (sender, error) => {};
+            process.Exited += (sender, exited) => {
                 try { BeginInvoke(new Action(() => {
                     Process current;
                     if (workers.TryGetValue(workerKey, out current) && ReferenceEquals(current, process)) {

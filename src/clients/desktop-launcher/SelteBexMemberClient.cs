@@ -355,11 +355,11 @@ internal class SelteBexMemberClient : Form {
     }
 
     // ----- PC 채팅 (GP) -------------------------------
-    private void ChatWorkerState(string key, Dictionary<string, object> b) {
+    private void ChatWorkerState(string key, Dictionary<string, object> data) {
         if (workshop || key != "gp") return;
         try {
-            string state = b.ContainsKey("state") ? b["state"] as string : "";
-            bool windowOpen = b.ContainsKey("windowOpen") && Equals(b["windowOpen"], true);
+            string state = data.ContainsKey("state") ? data["state"] as string : "";
+            bool windowOpen = data.ContainsKey("windowOpen") && Equals(data["windowOpen"], true);
             if (state == "closed" || state == "error" || state == "deferred") {
                 if (chatOverlay != null) chatOverlay.SetSession(false);
                 return;

@@ -149,7 +149,7 @@ internal class SelteBexMemberClient : Form {
 
     private async Task Native(CoreWebView2WebMessageReceivedEventArgs e) {
         Uri uri;
-        if (!Uri.TryCreate(e.Source, UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != Origin || new [] {"/member", "/workshop"}.Contains(uri.AbsolutePath) == false) return;
+        if (!Uri.TryCreate(e.Source, UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != Origin || !new [] {"/member", "/workshop"}.Contains(uri.AbsolutePath)) return;
         string key = null, active = null;
         try {
             var data = json.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson);
@@ -172,7 +172,7 @@ internal class SelteBexMemberClient : Form {
             }
             if (!workshop && type == "remote-stop") ReleaseExitChoiceFront();
             if (type == "stop-all") { StopAll(); return; }
-            if (new [] {"remote-start", "remote-open", "remote-stop", "remote-hide"}.Contains(type) == false) return;
+            if (!new [] {"remote-start", "remote-open", "remote-stop", "remote-hide"}.Contains(type)) return;
             string deviceId = data.ContainsKey("deviceId") ? data["deviceId"] as string : "gp";
             active = deviceId;
             if (workshop && !Regex.IsMatch(deviceId ?? "", @"^\d{9}$")) return;
@@ -313,7 +313,7 @@ internal class SelteBexMemberClient : Form {
     }
     private string GpDesktopScript() {
         using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("SelteBex.GpDesktopWeb"))
-        using (StreamReader r = new StreamReader(s, System.Text.Encoding.UTF8))
+        using (StreamReader r = new StreamReader(s, Encoding.UTF8))
             return "window.portalNativeCursorSize=" + CursorSizePercent().ToString(System.Globalization.CultureInfo.InvariantCulture) + ";" + r.ReadToEnd();
     }
     private void StartEngineTimer() {
@@ -365,7 +365,7 @@ internal class SelteBexMemberClient : Form {
                 return;
             }
             EnsureChatOverlay();
-            if (chatOverlay != null && windowOpen != false && state == "playing")
+            if (chatOverlay != null && windowOpen && state == "playing")
                 chatOverlay.SetSession(true);
         } catch {}
     }
